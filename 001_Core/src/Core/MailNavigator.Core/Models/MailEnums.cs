@@ -2,6 +2,42 @@ using System;
 
 namespace MailNavigator.Core.Models
 {
+    public enum MailDirection
+    {
+        Unknown = 0,
+        Received = 1,
+        Sent = 2,
+    }
+
+    public enum SourceProvider
+    {
+        OutlookGraph,
+        OutlookOfficeJs,
+        LegacyVba,
+        ClassicOutlookVsto,
+    }
+
+    public enum Importance
+    {
+        Normal,
+        Low,
+        High,
+    }
+
+    public enum SaveStatus
+    {
+        Written,
+        SkippedDuplicate,
+        Failed,
+        LicenseBlocked,
+    }
+
+    public enum NoteTagStyle
+    {
+        Inline,
+        Frontmatter,
+    }
+
     public static class EnumWire
     {
         public static string ToWireString(this MailDirection value)
