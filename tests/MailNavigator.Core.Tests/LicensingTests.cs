@@ -84,7 +84,7 @@ public class LicensingTests
     {
         using var dir = new TempVault();
         var cache = new RemoteStatusCache(dir.PathOf("remote/status"));
-        Assert.Null(cache.Load().status);
+        Assert.Null(cache.Load().Status);
 
         cache.Save(new LicenseServerStatus { Status = "blocked", TrialStartedAt = Now.AddDays(-2) }, Now);
         var (status, cachedAt) = cache.Load();
@@ -96,6 +96,6 @@ public class LicensingTests
         Assert.Equal(RemoteVerdict.Apply, RemoteStatusGate.Evaluate(new LicenseServerStatus { Status = "maintenance", Blocked = true }, Now, Now, 7));
 
         File.WriteAllText(dir.PathOf("remote/status"), "{not json");
-        Assert.Null(cache.Load().status);
+        Assert.Null(cache.Load().Status);
     }
 }

@@ -202,7 +202,7 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
             MailNavigator.Core.Models.SaveMessageResult result = ProcessOne(mailItem);
             switch (result.Status)
             {
-                case SaveStatus.Skipped:
+                case SaveStatus.SkippedDuplicate:
                     alreadySavedHere++;
                     break;
                 case SaveStatus.LicenseBlocked:
@@ -435,7 +435,7 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
             HttpLicenseServerClient licenseClient = new HttpLicenseServerClient(GetSharedHttp());
             if (licenseClient.IsConfigured)
             {
-                LicenseCheckResponse remote = await licenseClient
+                LicenseServerStatus remote = await licenseClient
                     .CheckAsync(BuildLicenseCheckRequest(), cancellationToken)
                     .ConfigureAwait(false);
                 manifest = remote.ToUpdateManifest();
@@ -1057,7 +1057,7 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
     {
         switch (result.Status)
         {
-            case SaveStatus.Skipped:
+            case SaveStatus.SkippedDuplicate:
                 MailNavigatorLogger.Info("Skipped duplicate (" + result.DuplicateReason + "): " + (result.DuplicateOfRelativeNotePath ?? result.RelativeNotePath));
                 break;
             case SaveStatus.Written:

@@ -29,30 +29,38 @@ namespace MailNavigator.Core.Licensing
             File.WriteAllText(path, JsonSerializer.Serialize(new Entry { Status = status, CachedAt = cachedAt }), Encoding.UTF8);
         }
 
-        public (LicenseServerStatus status, DateTimeOffset cachedAt) Load()
+        /// <summary>
+        /// The cached answer, read as <c>var (status, cachedAt) = cache.Load();</c>;
+        /// a null status when there is none or it is unreadable.
+        /// </summary>
+        public Entry Load()
         {
             try
             {
-                if (!File.Exists(path))
-                {
-                    return (null, default);
-                }
-
-                Entry entry = JsonSerializer.Deserialize<Entry>(File.ReadAllText(path, Encoding.UTF8));
-                return entry?.Status == null ? (null, default) : (entry.Status, entry.CachedAt);
+                Entry entry = File.Exists(path) ? JsonSerializer.Deserialize<Entry>(File.ReadAllText(path, Encoding.UTF8)) : null;
+                return entry?.Status == null ? new Entry() : entry;
             }
             catch
             {
                 // Unreadable cache counts as no cache.
-                return (null, default);
+                return new Entry();
             }
         }
 
-        private sealed class Entry
+        // A class rather than a ValueTuple: the .NET Framework test host under
+        // Mono loads its own System.ValueTuple, which netstandard2.0 signatures
+        // would then bind to instead of mscorlib's.
+        public sealed class Entry
         {
             public LicenseServerStatus Status { get; set; }
 
             public DateTimeOffset CachedAt { get; set; }
+
+            public void Deconstruct(out LicenseServerStatus status, out DateTimeOffset cachedAt)
+            {
+                status = Status;
+                cachedAt = CachedAt;
+            }
         }
     }
 }

@@ -29,7 +29,7 @@ namespace MailNavigator.Outlook.Vsto
             {
                 Source = new SourceMessageRef
                 {
-                    Provider = SourceProvider.OutlookVsto,
+                    Provider = SourceProvider.ClassicOutlookVsto,
                     StoreId = storeId,
                     MessageId = entryId,
                     InternetMessageId = internetMessageId,
@@ -86,17 +86,17 @@ namespace MailNavigator.Outlook.Vsto
             var folderName = SafeString(() => ((MAPIFolder)mailItem.Parent).Name).ToLowerInvariant();
             if (folderName.Contains("sent") || folderName.Contains("отправ"))
             {
-                return MailDirection.Outbound;
+                return MailDirection.Sent;
             }
 
             if (folderName.Contains("outbox") || folderName.Contains("исход"))
             {
-                return MailDirection.Outbound;
+                return MailDirection.Sent;
             }
 
             if (folderName.Contains("inbox") || folderName.Contains("вход"))
             {
-                return MailDirection.Inbound;
+                return MailDirection.Received;
             }
 
             return MailDirection.Unknown;
@@ -293,7 +293,7 @@ namespace MailNavigator.Outlook.Vsto
                 return Array.Empty<string>();
             }
 
-            return categories.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            return Array.ConvertAll(categories.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries), category => category.Trim());
         }
     }
 }
