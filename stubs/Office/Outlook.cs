@@ -248,8 +248,8 @@ namespace Microsoft.Office.Interop.Outlook
 
         private string Text(string name) => json.TryGetProperty(name, out JsonElement value) ? value.GetString() : null;
 
-        // Outlook reports a missing date as 4501-01-01.
-        private DateTime Date(string name) => Text(name) is string text ? DateTime.Parse(text, System.Globalization.CultureInfo.InvariantCulture) : new DateTime(4501, 1, 1);
+        // A date the mailbox file leaves out (an unsent item's SentOn) reads as DateTime.MinValue, as the add-in expects.
+        private DateTime Date(string name) => Text(name) is string text ? DateTime.Parse(text, System.Globalization.CultureInfo.InvariantCulture) : DateTime.MinValue;
     }
 
     public sealed class PropertyAccessor

@@ -163,7 +163,9 @@ internal static class Program
                 controls.OfType<CheckBox>().First(c => c.Text == pair[0]).Checked = bool.Parse(pair[1]);
                 break;
             case "press":
-                controls.OfType<Button>().First(c => c.Text == pair[0]).PerformClick();
+                // Posted, not run inside this Tick: a dialog the click opens needs ticks of its own.
+                Button button = controls.OfType<Button>().First(c => c.Text == pair[0]);
+                form.BeginInvoke((Action)button.PerformClick);
                 break;
             case "wait":
                 waitUntil = DateTime.UtcNow.AddMilliseconds(int.Parse(pair[0]));
