@@ -11,6 +11,7 @@
 //   click:<control id>   clicks a ribbon control through the callbacks the ribbon XML names
 //   newmail:E1,E2        new mail arrives (NewMailEx)
 //   send:E1              the user sends this item (ItemSend)
+//   sleep:<ms>           lets background work (the licence server refresh) finish
 // Dialog steps act on the dialog the add-in opens next, in order; a dialog left
 // without steps is closed (Cancel). Message boxes are printed and closed.
 //   type:<label>=<text>  types into the box that follows that label
@@ -76,6 +77,9 @@ internal static class Program
                     break;
                 case "send":
                     Console.WriteLine("  cancelled: " + outlook.RaiseItemSend(value));
+                    break;
+                case "sleep":
+                    Thread.Sleep(int.Parse(value));
                     break;
                 case "click":
                     while (i + 1 < args.Length && IsDialogStep(args[i + 1]))

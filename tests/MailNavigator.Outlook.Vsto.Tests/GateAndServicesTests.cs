@@ -68,6 +68,17 @@ public class GateAndServicesTests : AddInFixture
     }
 
     [Fact]
+    public void EarlierTrialStartRecordedByTheServerShortensTheLocalTrial()
+    {
+        new RemoteStatusCache(Path.Combine(AppData, ".remotestatus")).Save(new LicenseServerStatus { Status = "trial", TrialStartedAt = DateTimeOffset.UtcNow.AddDays(-10) }, DateTimeOffset.UtcNow);
+        using MailNavigatorRuntime runtime = NewRuntime();
+        Outlook.Open("E2");
+
+        Assert.Equal(SaveStatus.Written, runtime.SaveCurrentMessage().Status);
+        Assert.Equal("Trial: 4 day(s) left; received 1/100, sent 0/100.", runtime.GetTrialStatusLine());
+    }
+
+    [Fact]
     public void LicenceKeyNotSignedByTheVendorIsRefused()
     {
         using var strangerKey = new System.Security.Cryptography.RSACryptoServiceProvider(1024);
