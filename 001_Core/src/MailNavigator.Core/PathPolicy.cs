@@ -50,11 +50,11 @@ namespace MailNavigator.Core
             return candidate;
         }
 
-        /// <summary>Vault-relative path of the cached .msg copy of a saved message.</summary>
+        /// <summary>Vault-relative path of the cached .msg copy of a saved message, named after its (already file-safe, unique) note.</summary>
         public static string MsgCacheRelativePath(MailMessage message, string noteStem)
         {
             if (message == null) throw new ArgumentNullException(nameof(message));
-            return ".mailnavigator/msg/" + message.Direction.ToWireString() + "/" + SafeFileName(noteStem, "message") + ".msg";
+            return ".mailnavigator/msg/" + message.Direction.ToWireString() + "/" + noteStem + ".msg";
         }
 
         public static string Absolute(string vaultRoot, string relativePath)

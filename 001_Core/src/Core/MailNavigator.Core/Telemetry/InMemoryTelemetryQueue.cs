@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 namespace MailNavigator.Core.Telemetry
@@ -15,7 +14,6 @@ namespace MailNavigator.Core.Telemetry
 
         public InMemoryTelemetryQueue(int capacity)
         {
-            if (capacity < 1) throw new ArgumentOutOfRangeException(nameof(capacity));
             this.capacity = capacity;
         }
 
