@@ -189,10 +189,9 @@ internal static class Program
 
         foreach (Control control in form.Controls)
         {
-            string state = control is CheckBox check ? (check.Checked ? " [x]" : " [ ]")
-                : control is TextBox || control is DateTimePicker ? " = " : string.Empty;
-            if (control is TextBox || control is DateTimePicker) Console.WriteLine("    " + control.GetType().Name + state + control.Text);
-            else if (!string.IsNullOrEmpty(control.Text)) Console.WriteLine("    " + control.Text + state);
+            if (control is TextBox || control is DateTimePicker) Console.WriteLine("    " + control.GetType().Name + " = " + control.Text);
+            else if (control is CheckBox check) Console.WriteLine("    " + check.Text + (check.Checked ? " [x]" : " [ ]"));
+            else if (!string.IsNullOrEmpty(control.Text)) Console.WriteLine("    " + control.Text);
         }
     }
 

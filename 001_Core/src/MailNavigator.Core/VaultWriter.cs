@@ -75,18 +75,17 @@ namespace MailNavigator.Core
                 }
             }
 
-            string dailyNote = options.CreateDailyNotes
-                ? layout.MailRoot + "/" + layout.Daily + "/" + when.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ".md"
-                : null;
+            string day = when.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            string dailyNote = options.CreateDailyNotes ? layout.MailRoot + "/" + layout.Daily + "/" + day + ".md" : null;
             string threadNote = string.IsNullOrWhiteSpace(message.ConversationTopic)
                 ? null
                 : layout.MailRoot + "/" + layout.Threads + "/" + PathPolicy.SafeFileName(message.ConversationTopic, "thread") + ".md";
 
             Directory.CreateDirectory(Path.GetDirectoryName(notePath));
-            File.WriteAllText(notePath, BuildNote(message, options, contentHash, when, dailyNote, threadNote, saved, notSaved), new UTF8Encoding(false));
+            File.WriteAllText(notePath, BuildNote(message, options, contentHash, when, day, dailyNote, threadNote, saved, notSaved), new UTF8Encoding(false));
 
             string backLink = "- " + Link(relativeNotePath, message.Subject);
-            if (dailyNote != null) AppendHubLink(vaultRoot, dailyNote, when.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), backLink);
+            if (dailyNote != null) AppendHubLink(vaultRoot, dailyNote, day, backLink);
             if (threadNote != null) AppendHubLink(vaultRoot, threadNote, message.ConversationTopic, backLink);
 
             long messageId = index.InsertMessage(message, notePath, relativeNotePath, contentHash, saved.Count > 0);
@@ -124,6 +123,7 @@ namespace MailNavigator.Core
             SaveMessageOptions options,
             string contentHash,
             DateTimeOffset when,
+            string day,
             string dailyNote,
             string threadNote,
             IReadOnlyList<SavedAttachment> saved,
@@ -157,7 +157,6 @@ namespace MailNavigator.Core
             sb.Append("**From:** ").Append(PersonLinks(options, message.From == null ? null : new[] { message.From })).Append("  \n");
             sb.Append("**To:** ").Append(PersonLinks(options, message.To)).Append("  \n");
             if (message.Cc != null && message.Cc.Count > 0) sb.Append("**Cc:** ").Append(PersonLinks(options, message.Cc)).Append("  \n");
-            string day = when.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             sb.Append("**Date:** ").Append(dailyNote == null ? day : Link(dailyNote, day)).Append(' ').Append(when.ToString("HH:mm", CultureInfo.InvariantCulture)).Append("  \n");
             if (threadNote != null) sb.Append("**Thread:** ").Append(Link(threadNote, message.ConversationTopic)).Append("  \n");
             if (!string.IsNullOrEmpty(message.Source.OutlookLink)) sb.Append("[Open in Outlook](").Append(message.Source.OutlookLink).Append(")  \n");
