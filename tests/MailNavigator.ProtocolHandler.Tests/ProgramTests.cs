@@ -11,7 +11,8 @@ namespace MailNavigator.ProtocolHandler.Tests;
 
 public sealed class ProgramTests : IDisposable
 {
-    private readonly string vault = Path.Combine(Path.GetTempPath(), "mn-handler-" + Guid.NewGuid().ToString("N"));
+    // The ';' in the vault path must not break the index's connection string.
+    private readonly string vault = Path.Combine(Path.GetTempPath(), "mn-handler;" + Guid.NewGuid().ToString("N"));
     private readonly StringWriter stderr = new StringWriter();
 
     public ProgramTests()

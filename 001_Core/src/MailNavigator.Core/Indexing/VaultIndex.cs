@@ -41,13 +41,13 @@ namespace MailNavigator.Core.Indexing
                         "Vault index does not exist yet (vault has not been written to).",
                         DatabasePath);
                 }
-                connection = new SqliteConnection("Data Source=" + DatabasePath + ";Mode=ReadOnly");
+                connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = DatabasePath, Mode = SqliteOpenMode.ReadOnly }.ToString());
                 connection.Open();
                 return;
             }
 
             Directory.CreateDirectory(metaDir);
-            connection = new SqliteConnection("Data Source=" + DatabasePath);
+            connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = DatabasePath }.ToString());
             connection.Open();
             ConfigureConnection();
             ApplyMigrations();
