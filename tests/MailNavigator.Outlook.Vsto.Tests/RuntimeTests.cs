@@ -72,7 +72,7 @@ public class RuntimeTests : AddInFixture
         Assert.False(Directory.Exists(Path.Combine(Vault, "Mail")));
 
         Assert.True(runtime.ToggleAutoSave());
-        Outlook.RaiseNewMailEx("E2", "E3");
+        Outlook.RaiseNewMailEx("E2", "gone", "E3");
         Assert.False(Outlook.RaiseItemSend("E5"));
 
         Assert.Equal(2, Directory.GetFiles(Path.Combine(Vault, "Mail", "Received")).Length);

@@ -987,10 +987,10 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
 
     private void OnNewMailEx(string entryIdCollection)
     {
-        try
+        string[] ids = entryIdCollection.Split(',');
+        foreach (string entryId in ids)
         {
-            string[] ids = entryIdCollection.Split(',');
-            foreach (string entryId in ids)
+            try
             {
                 Outlook.MailItem mailItem = application.Session.GetItemFromID(entryId.Trim()) as Outlook.MailItem;
                 if (mailItem != null)
@@ -998,10 +998,10 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
                     ProcessOne(mailItem);
                 }
             }
-        }
-        catch (Exception ex)
-        {
-            MailNavigatorLogger.Error("Auto-save incoming failed.", ex);
+            catch (Exception ex)
+            {
+                MailNavigatorLogger.Error("Auto-save incoming failed.", ex);
+            }
         }
     }
 
