@@ -95,6 +95,8 @@ namespace MailNavigator.Core.Models
                     return "skipped_duplicate";
                 case SaveStatus.Failed:
                     return "failed";
+                case SaveStatus.LicenseBlocked:
+                    return "license_blocked";
                 default:
                     throw new ArgumentOutOfRangeException(nameof(value), value, null);
             }
