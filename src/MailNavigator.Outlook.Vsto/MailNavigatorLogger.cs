@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Microsoft.Win32;
 using System.Windows.Forms;
 using MailNavigator.Core.Licensing;
+using MailNavigator.Core.Logging;
 using MailNavigator.Core.Updates;
 
 namespace MailNavigator.Outlook.Vsto;
@@ -32,7 +33,7 @@ internal static class MailNavigatorLogger
                 line += $"{Environment.NewLine}{error}";
             }
 
-            MailNavigator.Core.Logging.LogRotator.AppendLine(Path.Combine(root, "addin.log"), line);
+            LogRotator.AppendLine(Path.Combine(root, "addin.log"), line);
         }
         catch
         {
@@ -295,7 +296,7 @@ internal sealed class MailNavigatorTrialEndedDialog : Form
 
 // Stores trial state as a string value under HKCU, so it survives
 // reinstalling the add-in for the same Windows user.
-internal sealed class RegistryTrialStateBackend : MailNavigator.Core.Licensing.ITrialStateBackend
+internal sealed class RegistryTrialStateBackend : ITrialStateBackend
 {
     private readonly string _subKey;
     private readonly string _valueName;

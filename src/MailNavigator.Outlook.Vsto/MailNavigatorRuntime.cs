@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 using MailNavigator.Core;
 using MailNavigator.Core.Indexing;
 using MailNavigator.Core.Licensing;
 using MailNavigator.Core.Models;
 using MailNavigator.Core.Telemetry;
+using MailNavigator.Core.Updates;
 
 namespace MailNavigator.Outlook.Vsto;
 
@@ -173,7 +175,7 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
     /// item. Throws InvalidOperationException when no mail item is open or
     /// selected.
     /// </summary>
-    public MailNavigator.Core.Models.SaveMessageResult SaveCurrentMessage()
+    public SaveMessageResult SaveCurrentMessage()
     {
         Outlook.MailItem mailItem = GetCurrentMailItem()
             ?? throw new InvalidOperationException("Select or open an Outlook mail item first.");
@@ -199,7 +201,7 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
                 continue;
             }
 
-            MailNavigator.Core.Models.SaveMessageResult result = ProcessOne(mailItem);
+            SaveMessageResult result = ProcessOne(mailItem);
             switch (result.Status)
             {
                 case SaveStatus.SkippedDuplicate:
@@ -272,7 +274,7 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
             // Re-fetch by stable ID at processing time instead of holding the
             // original Outlook.MailItem, which is not safe to keep alive
             // across an arbitrarily long modal run.
-            MailNavigator.Core.Models.SaveMessageResult result = ProcessOneByIds(mailRef.EntryId, mailRef.StoreId);
+            SaveMessageResult result = ProcessOneByIds(mailRef.EntryId, mailRef.StoreId);
             if (result == null)
             {
                 continue; // not a mail item / dead store
@@ -322,7 +324,7 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
     /// Full per-message processing for one mail item, final pass of the
     /// period save: dedupe, licensing gate, and caching its source .msg.
     /// </summary>
-    public MailNavigator.Core.Models.SaveMessageResult ProcessOneByIds(string entryId, string storeId)
+    public SaveMessageResult ProcessOneByIds(string entryId, string storeId)
     {
         try
         {
@@ -345,12 +347,12 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
         return null;
     }
 
-    public MailNavigator.Core.Models.SaveMessageResult ProcessOne(Outlook.MailItem mailItem)
+    public SaveMessageResult ProcessOne(Outlook.MailItem mailItem)
     {
         return ProcessOne(mailItem, null);
     }
 
-    public MailNavigator.Core.Models.SaveMessageResult ProcessOne(
+    public SaveMessageResult ProcessOne(
         Outlook.MailItem mailItem,
         MailDirection? forcedDirection)
     {
@@ -374,7 +376,7 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
         if (verdict == RemoteStatusService.SaveVerdict.Block)
         {
             MailNavigatorLogger.Info("Save blocked: remote kill switch (status=blocked).");
-            return new MailNavigator.Core.Models.SaveMessageResult
+            return new SaveMessageResult
             {
                 Status = SaveStatus.LicenseBlocked,
                 LicenseBlockMessage = "blocked",
@@ -394,7 +396,7 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
             if (!decision.AllowSave)
             {
                 MailNavigatorLogger.Info("Trial gate blocked save: " + decision.Status + " — " + decision.Message);
-                return new MailNavigator.Core.Models.SaveMessageResult
+                return new SaveMessageResult
                 {
                     Status = SaveStatus.LicenseBlocked,
                     LicenseBlockMessage = decision.Message,
@@ -402,7 +404,7 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
             }
         }
 
-        MailNavigator.Core.Models.SaveMessageResult result = VaultWriter.WriteMessage(baseRequest, index);
+        SaveMessageResult result = VaultWriter.WriteMessage(baseRequest, index);
 
         TryCacheMsg(mailItem, baseRequest, result, index);
 
@@ -424,10 +426,10 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
         return result;
     }
 
-    public async System.Threading.Tasks.Task<MailNavigator.Core.Updates.UpdateCheckResult> CheckForUpdatesAsync(
-        System.Threading.CancellationToken cancellationToken)
+    public async Task<UpdateCheckResult> CheckForUpdatesAsync(
+        CancellationToken cancellationToken)
     {
-        MailNavigator.Core.Updates.UpdateManifest manifest;
+        UpdateManifest manifest;
         try
         {
             // Prefer the license-server client's manifest payload when a
@@ -441,16 +443,16 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
                 manifest = remote.ToUpdateManifest();
                 if (manifest == null)
                 {
-                    return new MailNavigator.Core.Updates.UpdateCheckResult(
-                        MailNavigator.Core.Updates.UpdateCheckStatus.Unavailable,
+                    return new UpdateCheckResult(
+                        UpdateCheckStatus.Unavailable,
                         "Update info is not configured on the server yet (LATEST_VERSION is empty).",
                         null);
                 }
             }
             else
             {
-                MailNavigator.Core.Updates.HttpUpdateChannel channel =
-                    new MailNavigator.Core.Updates.HttpUpdateChannel(GetSharedHttp());
+                HttpUpdateChannel channel =
+                    new HttpUpdateChannel(GetSharedHttp());
                 manifest = await channel.FetchManifestAsync(cancellationToken).ConfigureAwait(false);
             }
         }
@@ -458,21 +460,21 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
         {
             MailNavigatorLogger.Error("Update channel fetch failed.", ex);
             EmitTelemetry("update.check", new Dictionary<string, string> { ["outcome"] = "fetch_failed" });
-            return new MailNavigator.Core.Updates.UpdateCheckResult(
-                MailNavigator.Core.Updates.UpdateCheckStatus.Unavailable,
+            return new UpdateCheckResult(
+                UpdateCheckStatus.Unavailable,
                 "Could not reach update server: " + ex.Message,
                 null);
         }
 
         if (manifest == null)
         {
-            return new MailNavigator.Core.Updates.UpdateCheckResult(
-                MailNavigator.Core.Updates.UpdateCheckStatus.Unavailable,
+            return new UpdateCheckResult(
+                UpdateCheckStatus.Unavailable,
                 "No update manifest available.",
                 null);
         }
 
-        MailNavigator.Core.Updates.UpdateCheckResult evaluated = MailNavigator.Core.Updates.UpdateChecker.Evaluate(
+        UpdateCheckResult evaluated = UpdateChecker.Evaluate(
             GetCurrentBuildVersion(),
             manifest);
         EmitTelemetry("update.check", new Dictionary<string, string>
@@ -503,11 +505,11 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
         };
     }
 
-    private static MailNavigator.Core.Updates.SemanticVersion GetCurrentBuildVersion()
+    private static SemanticVersion GetCurrentBuildVersion()
     {
         Version assemblyVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version
             ?? new Version(0, 0, 0);
-        return new MailNavigator.Core.Updates.SemanticVersion(
+        return new SemanticVersion(
             assemblyVersion.Major,
             Math.Max(0, assemblyVersion.Minor),
             Math.Max(0, assemblyVersion.Build));
@@ -614,7 +616,7 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
         }
     }
 
-    public async System.Threading.Tasks.Task FlushTelemetryAsync(System.Threading.CancellationToken cancellationToken)
+    public async Task FlushTelemetryAsync(CancellationToken cancellationToken)
     {
         TelemetryDispatcher dispatcher = GetTelemetry();
         if (dispatcher == null)
@@ -1022,8 +1024,8 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
 
     private void TryCacheMsg(
         Outlook.MailItem mailItem,
-        MailNavigator.Core.Models.SaveMessageRequest request,
-        MailNavigator.Core.Models.SaveMessageResult result,
+        SaveMessageRequest request,
+        SaveMessageResult result,
         VaultIndex batchIndex)
     {
         if (result.Status != SaveStatus.Written || !result.IndexMessageId.HasValue)
@@ -1053,7 +1055,7 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
         }
     }
 
-    private static void LogSaveOutcome(MailNavigator.Core.Models.SaveMessageResult result)
+    private static void LogSaveOutcome(SaveMessageResult result)
     {
         switch (result.Status)
         {

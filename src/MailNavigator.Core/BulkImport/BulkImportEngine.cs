@@ -19,12 +19,12 @@ namespace MailNavigator.Core.BulkImport
         /// Process a stream of messages and return the cumulative result.
         /// </summary>
         public static BulkImportResult Process(
-            System.Collections.Generic.IEnumerable<MailNavigator.Core.Models.MailMessage> messages,
-            MailNavigator.Core.Indexing.VaultIndex index,
-            MailNavigator.Core.Models.SaveMessageOptions baseOptions,
+            IEnumerable<MailMessage> messages,
+            VaultIndex index,
+            SaveMessageOptions baseOptions,
             int totalHint,
-            System.IProgress<BulkImportProgress> progress,
-            System.Threading.CancellationToken cancellationToken,
+            IProgress<BulkImportProgress> progress,
+            CancellationToken cancellationToken,
             int progressReportEveryN = 5)
         {
             if (messages == null) throw new ArgumentNullException(nameof(messages));

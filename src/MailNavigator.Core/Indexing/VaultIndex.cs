@@ -453,7 +453,7 @@ LIMIT $limit;
             "sender_name, sender_email, sent_at, received_at, direction, note_path, " +
             "relative_note_path, content_hash, has_attachments, msg_cache_path, saved_at";
 
-        public Licensing.LicenseState LoadLicenseState(DateTimeOffset nowIfInitializing)
+        public LicenseState LoadLicenseState(DateTimeOffset nowIfInitializing)
         {
             using (var cmd = connection.CreateCommand())
             {
@@ -462,7 +462,7 @@ LIMIT $limit;
                 {
                     if (reader.Read())
                     {
-                        var state = new Licensing.LicenseState();
+                        var state = new LicenseState();
                         state.TrialStartedAt = ParseDate(reader.GetString(0)) ?? nowIfInitializing;
                         state.ReceivedSaved = reader.GetInt32(1);
                         state.SentSaved = reader.GetInt32(2);
@@ -473,7 +473,7 @@ LIMIT $limit;
             }
 
             // first-time: insert the row
-            var fresh = new Licensing.LicenseState
+            var fresh = new LicenseState
             {
                 TrialStartedAt = nowIfInitializing,
                 ReceivedSaved = 0,
