@@ -22,7 +22,7 @@ namespace MailNavigator.Outlook.Vsto
             if (mailItem == null) throw new ArgumentNullException(nameof(mailItem));
             if (settings == null) throw new ArgumentNullException(nameof(settings));
 
-            var entryId = SafeString(() => (string)mailItem.EntryID);
+            var entryId = SafeString(() => mailItem.EntryID);
             var storeId = SafeString(() => ((MAPIFolder)mailItem.Parent).StoreID);
             var internetMessageId = SafeMapiString(mailItem, InternetMessageIdProperty);
             var message = new MailMessage

@@ -226,8 +226,7 @@ namespace MailNavigator.ProtocolHandler
                     trace.AppendLine(".msg cache: OpenSharedItem returned null for " + msgCachePath);
                     return false;
                 }
-                dynamic dynItem = item;
-                dynItem.Display();
+                item.Display();
                 trace.AppendLine("Opened via .msg cache: " + msgCachePath);
                 return true;
             }

@@ -523,7 +523,7 @@ VALUES (1, $started, 0, 0, NULL);
 
         private static IndexedMessage ReadMessageRow(SqliteDataReader reader)
         {
-            var result = new IndexedMessage
+            return new IndexedMessage
             {
                 Id = reader.GetInt64(0),
                 InternetMessageId = reader.IsDBNull(1) ? null : reader.GetString(1),
@@ -543,7 +543,6 @@ VALUES (1, $started, 0, 0, NULL);
                 MsgCachePath = reader.IsDBNull(15) ? null : reader.GetString(15),
                 SavedAt = ParseDate(reader.GetString(16)) ?? DateTimeOffset.UtcNow,
             };
-            return result;
         }
 
         private static string BuildFtsQuery(string raw)

@@ -24,8 +24,7 @@ namespace MailNavigator.Core.Settings
                 return;
             }
 
-            var trimmed = vaultRoot;
-            if (!Path.IsPathRooted(trimmed))
+            if (!Path.IsPathRooted(vaultRoot))
             {
                 result.AddError("Vault root must be an absolute path.");
                 return;
@@ -34,7 +33,7 @@ namespace MailNavigator.Core.Settings
             string resolved;
             try
             {
-                resolved = Path.GetFullPath(trimmed);
+                resolved = Path.GetFullPath(vaultRoot);
             }
             catch (Exception ex) when (ex is ArgumentException || ex is NotSupportedException || ex is PathTooLongException)
             {
@@ -42,7 +41,7 @@ namespace MailNavigator.Core.Settings
                 return;
             }
 
-            if (!string.Equals(resolved.TrimEnd(Path.DirectorySeparatorChar), trimmed.Trim().TrimEnd(Path.DirectorySeparatorChar), StringComparison.Ordinal))
+            if (!string.Equals(resolved.TrimEnd(Path.DirectorySeparatorChar), vaultRoot.Trim().TrimEnd(Path.DirectorySeparatorChar), StringComparison.Ordinal))
             {
                 result.AddError("Vault root contains relative segments (e.g. '..'); use the resolved absolute path: " + resolved);
             }

@@ -462,7 +462,7 @@ namespace MailNavigator.Outlook.Vsto.Settings
         {
             if (mb < 1) return 1;
             if (mb > MaxMbForSpinner) return MaxMbForSpinner;
-            return (int)mb;
+            return mb;
         }
 
         private static string TryResolveStartingPath(string candidate)
