@@ -193,7 +193,7 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
 
         int saved = 0;
         int alreadySavedHere = 0;
-        int conflicting = 0;
+        int licenseBlocked = 0;
         foreach (object selected in explorer.Selection)
         {
             if (!(selected is Outlook.MailItem mailItem))
@@ -208,7 +208,7 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
                     alreadySavedHere++;
                     break;
                 case SaveStatus.LicenseBlocked:
-                    conflicting++;
+                    licenseBlocked++;
                     break;
                 default:
                     saved++;
@@ -221,7 +221,7 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
             }
         }
 
-        return new BatchSaveResult(saved, alreadySavedHere + conflicting, conflicting > 0);
+        return new BatchSaveResult(saved, alreadySavedHere + licenseBlocked, licenseBlocked > 0);
     }
 
     public bool HasActiveInspectorMail()
@@ -1026,7 +1026,7 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
         Outlook.MailItem mailItem,
         SaveMessageRequest request,
         SaveMessageResult result,
-        VaultIndex batchIndex)
+        VaultIndex vaultIndex)
     {
         if (result.Status != SaveStatus.Written || !result.IndexMessageId.HasValue)
         {
@@ -1046,7 +1046,7 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
             }
 
             mailItem.SaveAs(absoluteMsgPath, Outlook.OlSaveAsType.olMSG);
-            batchIndex.UpdateMsgCachePath(result.IndexMessageId.Value, absoluteMsgPath);
+            vaultIndex.UpdateMsgCachePath(result.IndexMessageId.Value, absoluteMsgPath);
             MailNavigatorLogger.Info("Cached .msg: " + relativeMsgPath);
         }
         catch (Exception ex)

@@ -55,7 +55,7 @@ namespace MailNavigator.Outlook.Vsto
             key.SetValue("TelemetryClientId", clientId, RegistryValueKind.String);
         }
 
-        /// <summary>Persists only the auto-capture flag.</summary>
+        /// <summary>Persists only the auto-save flag.</summary>
         public static void SaveAutoSaveEnabled(bool enabled)
         {
             using var key = Registry.CurrentUser.CreateSubKey(RegistryPath);

@@ -227,14 +227,14 @@ namespace MailNavigator.Outlook.Vsto.Settings
             Controls.Add(licenseHelp);
             y += 22;
 
-            var updArtHeader = new Label
+            var updatesHeader = new Label
             {
                 Text = "Updates:",
                 Location = new Point(12, y),
                 AutoSize = true,
                 Font = new Font(Font, FontStyle.Bold)
             };
-            Controls.Add(updArtHeader);
+            Controls.Add(updatesHeader);
             y += 20;
 
             checkUpdatesButton = new Button
