@@ -207,7 +207,7 @@ namespace MailNavigator.ProtocolHandler
 
             if (string.IsNullOrEmpty(msgCachePath))
             {
-                trace.AppendLine(".msg cache: row found but msg_cache_path is empty (message predates Stage 2.3 or cache step failed).");
+                trace.AppendLine(".msg cache: row found but msg_cache_path is empty (message predates the .msg cache or cache step failed).");
                 return false;
             }
 
