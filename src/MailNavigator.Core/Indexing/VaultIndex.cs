@@ -182,7 +182,7 @@ CREATE TABLE license_state (
 
             using (var cmd = connection.CreateCommand())
             {
-                cmd.CommandText = "SELECT id, internet_message_id, conversation_id, entry_id, store_id, subject, sender_name, sender_email, sent_at, received_at, direction, note_path, relative_note_path, content_hash, has_attachments, msg_cache_path, saved_at FROM messages WHERE internet_message_id = $imid LIMIT 1;";
+                cmd.CommandText = "SELECT " + AllColumns + " FROM messages WHERE internet_message_id = $imid LIMIT 1;";
                 cmd.Parameters.AddWithValue("$imid", internetMessageId);
                 using (var reader = cmd.ExecuteReader())
                 {
@@ -197,7 +197,7 @@ CREATE TABLE license_state (
 
             using (var cmd = connection.CreateCommand())
             {
-                cmd.CommandText = "SELECT id, internet_message_id, conversation_id, entry_id, store_id, subject, sender_name, sender_email, sent_at, received_at, direction, note_path, relative_note_path, content_hash, has_attachments, msg_cache_path, saved_at FROM messages WHERE content_hash = $hash LIMIT 1;";
+                cmd.CommandText = "SELECT " + AllColumns + " FROM messages WHERE content_hash = $hash LIMIT 1;";
                 cmd.Parameters.AddWithValue("$hash", contentHash);
                 using (var reader = cmd.ExecuteReader())
                 {
@@ -212,8 +212,7 @@ CREATE TABLE license_state (
 
             using (var cmd = connection.CreateCommand())
             {
-                cmd.CommandText = @"
-SELECT id, internet_message_id, conversation_id, entry_id, store_id, subject, sender_name, sender_email, sent_at, received_at, direction, note_path, relative_note_path, content_hash, has_attachments, msg_cache_path, saved_at FROM messages
+                cmd.CommandText = "SELECT " + AllColumns + @" FROM messages
 WHERE conversation_id = $cid
   AND sent_at = $sent
   AND IFNULL(sender_email, '') = IFNULL($sender, '')
