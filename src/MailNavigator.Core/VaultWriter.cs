@@ -64,8 +64,12 @@ namespace MailNavigator.Core
                         continue;
                     }
 
+                    // The extension is split off before the name is shortened, so a long name keeps its type.
                     string safeName = PathPolicy.SafeFileName(attachment.FileName, "attachment.bin");
-                    string fileName = PathPolicy.UniqueFileName(vaultRoot, attachmentFolder, Path.GetFileNameWithoutExtension(safeName), Path.GetExtension(safeName));
+                    int dot = (attachment.FileName ?? string.Empty).LastIndexOf('.');
+                    string stem = dot < 0 ? Path.GetFileNameWithoutExtension(safeName) : PathPolicy.SafeFileName(attachment.FileName.Substring(0, dot), "attachment");
+                    string extension = dot < 0 ? Path.GetExtension(safeName) : PathPolicy.SafeFileName(attachment.FileName.Substring(dot), string.Empty);
+                    string fileName = PathPolicy.UniqueFileName(vaultRoot, attachmentFolder, stem, extension);
                     string relativePath = attachmentFolder + "/" + fileName;
                     string absolutePath = PathPolicy.Absolute(vaultRoot, relativePath);
                     Directory.CreateDirectory(Path.GetDirectoryName(absolutePath));
