@@ -21,6 +21,7 @@ public class VaultWriterTests
         {
             new MailAttachment { Id = "1", FileName = "plan.csv", Content = new byte[] { 1, 2, 3 } },
             new MailAttachment { Id = "2", FileName = "huge.iso", Size = 1 << 30 },
+            new MailAttachment { Id = "3", FileName = new string('r', 90) + ".pdf", Content = new byte[] { 4 } },
         };
 
         SaveMessageResult first = VaultWriter.WriteMessage(new SaveMessageRequest { Message = message, Options = vault.Options() }, index);
@@ -33,8 +34,9 @@ public class VaultWriterTests
         Assert.Contains("**From:** [[@Bob Stone]]", note);
         Assert.Contains("#email #project-x #Finance", note);
         Assert.Contains("- huge.iso (not saved)", note);
-        SavedAttachment saved = Assert.Single(first.Attachments);
-        Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(saved.AbsolutePath));
+        Assert.Equal(2, first.Attachments.Count);
+        Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(first.Attachments[0].AbsolutePath));
+        Assert.Equal(new string('r', 80) + ".pdf", Path.GetFileName(first.Attachments[1].AbsolutePath));
         Assert.Contains("- [[" + first.RelativeNotePath[..^3] + "|Budget 2026]]", File.ReadAllText(vault.PathOf("Mail/Threads/Budget talks.md")));
         Assert.Equal(first.IndexMessageId, index.FindByInternetMessageId("<b@x>").Id);
 
@@ -109,7 +111,7 @@ public class VaultWriterTests
     }
 
     [Fact]
-    public void BulkImportCountsWrittenSkippedAndFailedWithProgress()
+    public void BulkImportCountsWrittenSkippedAndFailedWithProgressAndKeepsThemWhenCancelled()
     {
         using var vault = new TempVault();
         using var index = new VaultIndex(vault.Root);
@@ -122,6 +124,16 @@ public class VaultWriterTests
         Assert.StartsWith("(no subject): ", Assert.Single(result.FailureSummaries));
         Assert.Equal(new[] { 2, 4, 4 }, reports.Select(r => r.Processed));
         Assert.Equal("Two", reports[^1].CurrentSubject);
+
+        using var cts = new System.Threading.CancellationTokenSource();
+        var cancelledPartway = new[] { "Three", "Four" }.Select(subject =>
+        {
+            if (subject == "Four") cts.Cancel();
+            return TempVault.Message(subject, "<" + subject + "@x>");
+        });
+        BulkImportResult cancelled = BulkImportEngine.Process(cancelledPartway, index, vault.Options(), 2, null, cts.Token);
+
+        Assert.Equal((1, true), (cancelled.Written, cancelled.Cancelled));
     }
 
     private sealed class SyncProgress(System.Collections.Generic.List<BulkImportProgress> reports) : IProgress<BulkImportProgress>

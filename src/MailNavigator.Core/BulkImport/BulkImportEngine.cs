@@ -37,7 +37,11 @@ namespace MailNavigator.Core.BulkImport
 
             foreach (MailMessage message in messages)
             {
-                cancellationToken.ThrowIfCancellationRequested();
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    result.Cancelled = true;
+                    break;
+                }
 
                 try
                 {
