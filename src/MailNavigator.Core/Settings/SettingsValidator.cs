@@ -41,7 +41,7 @@ namespace MailNavigator.Core.Settings
                 return;
             }
 
-            if (!string.Equals(resolved.TrimEnd(Path.DirectorySeparatorChar), vaultRoot.Trim().TrimEnd(Path.DirectorySeparatorChar), StringComparison.Ordinal))
+            if (!string.Equals(resolved.TrimEnd(Path.DirectorySeparatorChar), vaultRoot.Trim().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar), StringComparison.Ordinal))
             {
                 result.AddError("Vault root contains relative segments (e.g. '..'); use the resolved absolute path: " + resolved);
             }
