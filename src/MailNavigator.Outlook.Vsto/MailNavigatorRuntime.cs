@@ -794,6 +794,7 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
     {
         foreach (string filter in BuildDateRangeFilters(startInclusive, endExclusive))
         {
+            int queuedBefore = queue.Count;
             try
             {
                 Outlook.Table table = folder.GetTable(filter, Outlook.OlTableContents.olUserItems);
@@ -842,6 +843,8 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
             }
             catch (Exception ex)
             {
+                // Drop this filter's rows: the next filter or the Items fallback queues them again.
+                queue.RemoveRange(queuedBefore, queue.Count - queuedBefore);
                 MailNavigatorLogger.Error("GetTable failed on '" + folderName + "'; trying next filter/fallback.", ex);
             }
         }
