@@ -24,6 +24,7 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
     private RemoteStatusService remoteStatus;
     private System.Net.Http.HttpClient sharedHttp;
     private TelemetryDispatcher telemetry;
+    private readonly object telemetryLock = new object();
 
     public MailNavigatorRuntime(Outlook.Application application)
     {
@@ -569,21 +570,25 @@ internal sealed partial class MailNavigatorRuntime : IDisposable
             return null;
         }
 
-        if (telemetry == null)
+        // The update check emits from a worker thread while saves emit on the UI thread.
+        lock (telemetryLock)
         {
-            HttpTelemetrySink sink = new HttpTelemetrySink(GetSharedHttp());
-            string queuePath = System.IO.Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "MailNavigator",
-                "OutlookVsto",
-                "Telemetry");
-            System.IO.Directory.CreateDirectory(queuePath);
-            DiskBackedTelemetryQueue queue = new DiskBackedTelemetryQueue(
-                System.IO.Path.Combine(queuePath, "queue.jsonl"));
-            telemetry = new TelemetryDispatcher(sink, queue);
-        }
+            if (telemetry == null)
+            {
+                HttpTelemetrySink sink = new HttpTelemetrySink(GetSharedHttp());
+                string queuePath = System.IO.Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                    "MailNavigator",
+                    "OutlookVsto",
+                    "Telemetry");
+                System.IO.Directory.CreateDirectory(queuePath);
+                DiskBackedTelemetryQueue queue = new DiskBackedTelemetryQueue(
+                    System.IO.Path.Combine(queuePath, "queue.jsonl"));
+                telemetry = new TelemetryDispatcher(sink, queue);
+            }
 
-        return telemetry;
+            return telemetry;
+        }
     }
 
     private void EmitTelemetry(string kind, IReadOnlyDictionary<string, string> properties)
